@@ -167,7 +167,7 @@ namespace SA30.Console.Controls
                     case 20: currentSource.Content = "AV (PM)"; break;
                     // Values 17 to 25 are the source codes 1 to 9 with 16 added, marking processor
                     // mode. For example, 24 is SAT, which is 8 plus 16.
-                    case 24: currentSource.Content = "SA (PM)T"; break;
+                    case 24: currentSource.Content = "SAT (PM)"; break;
                     case 19: currentSource.Content = "PVR (PM)"; break;
                     case 22: currentSource.Content = "CD (PM)"; break;
                     case 18: currentSource.Content = "AUX (PM)"; break;
@@ -402,19 +402,19 @@ namespace SA30.Console.Controls
         private void PositionEncoder()
         {
             // The comparison below tests radians against 180, so for most angles only the else
-            // branch is taken. Both branches scale by 125, which places the 8-pixel dot well
-            // outside the 60-pixel knob.
+            // branch is taken. Both branches scale by 44, which puts the 8-pixel dot's centre
+            // 22 pixels from the centre of the 60-pixel knob.
             double radians = (Math.PI * this.degrees) / 180.00f;
             double sin = Math.Sin(radians);
             double cos = Math.Cos(radians);
 
             if (radians > 180.00f)
             {
-                this.encoder.Margin = new System.Windows.Thickness(-125.0f * sin, 125.0f * (cos), 0.0f, 0.0f);
+                this.encoder.Margin = new System.Windows.Thickness(-44.0f * sin, 44.0f * (cos), 0.0f, 0.0f);
             }
             else
             {
-                this.encoder.Margin = new System.Windows.Thickness(0.0f, 0.0f, 125.0f * cos, -125.0f * (sin));
+                this.encoder.Margin = new System.Windows.Thickness(0.0f, 0.0f, 44.0f * cos, -44.0f * (sin));
             }
         }
 
@@ -433,10 +433,8 @@ namespace SA30.Console.Controls
                         TimeSpan span = new TimeSpan(DateTime.Now.Ticks - this.lastResponseReceived.Ticks);
 
                         // Polling only continues while the last reply is under two seconds old, or
-                        // before any reply has arrived (Ticks of 0). span.Seconds is the seconds
-                        // part of the span, not the total, so a gap of exactly 60.5 seconds reads
-                        // as 0 and counts as fresh again.
-                        if ((this.lastResponseReceived.Ticks == 0) || (span.Seconds < 2))
+                        // before any reply has arrived (Ticks of 0).
+                        if ((this.lastResponseReceived.Ticks == 0) || (span.TotalSeconds < 2))
                         {
                             if (this.suspendTimer.IsChecked != true)
                             {

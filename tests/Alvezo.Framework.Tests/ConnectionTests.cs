@@ -22,7 +22,7 @@ namespace Alvezo.Framework.Tests
         {
             int port = FreePort();
             Unit unit = new Unit();
-            string link = Path.Combine(Path.GetTempPath(), "ttySA30-" + port);
+            string link = Path.Combine(Path.GetTempPath(), "ttySA30-" + Guid.NewGuid().ToString("N"));
 
             unit.Start(port);
 
@@ -64,6 +64,7 @@ namespace Alvezo.Framework.Tests
                 {
                     socat.Kill();
                     unit.Stop();
+                    File.Delete(link);
                 }
             }
         }

@@ -204,13 +204,13 @@ namespace SA30.Console.Controls
             {
                 switch (message.Data[0])
                 {
-                    case 0: sampleRate.Content = "32Hz"; break;
-                    case 1: sampleRate.Content = "44.1Hz"; break;
-                    case 2: sampleRate.Content = "48Hz"; break;
-                    case 3: sampleRate.Content = "88.2Hz"; break;
-                    case 4: sampleRate.Content = "96Hz"; break;
-                    case 5: sampleRate.Content = "176.4Hz"; break;
-                    case 6: sampleRate.Content = "192Hz"; break;
+                    case 0: sampleRate.Content = "32kHz"; break;
+                    case 1: sampleRate.Content = "44.1kHz"; break;
+                    case 2: sampleRate.Content = "48kHz"; break;
+                    case 3: sampleRate.Content = "88.2kHz"; break;
+                    case 4: sampleRate.Content = "96kHz"; break;
+                    case 5: sampleRate.Content = "176.4kHz"; break;
+                    case 6: sampleRate.Content = "192kHz"; break;
                     case 8: sampleRate.Content = "No Input"; break;
                     // Any code not listed, including 7, is shown as Analogue.
                     default: sampleRate.Content = "Analogue"; break;

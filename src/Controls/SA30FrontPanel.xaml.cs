@@ -4,7 +4,6 @@ using System.Windows.Media;
 using Alvezo.Framework.Communications;
 using Alvezo.Framework.Controls;
 using Alvezo.Framework.Messages;
-using Messages = Alvezo.Framework.Messages;
 
 namespace SA30.Console.Controls
 {
@@ -148,10 +147,8 @@ namespace SA30.Console.Controls
             }
             else if (message.Command == 29)
             {
-                byte b = message.Data[0];
-
                 // Codes not listed leave the previous source text in place.
-                switch (b)
+                switch (message.Data[0])
                 {
                     case 0: currentSource.Content = "No Input"; break;
                     case 1: currentSource.Content = "Phono"; break;
@@ -193,11 +190,11 @@ namespace SA30.Console.Controls
                 }
                 else if (b < 128)
                 {
-                    balance.Content = string.Format("R{0}", (int)b);
+                    balance.Content = string.Format("R{0}", b);
                 }
                 else
                 {
-                    balance.Content = string.Format("L{0}", (int)b - 128);
+                    balance.Content = string.Format("L{0}", b - 128);
                 }
             }
             else if (message.Command == 68)
@@ -295,7 +292,7 @@ namespace SA30.Console.Controls
             {
                 this.UpdateDisplay(message);
             }
-            else if (message.Command == 0xF3)
+            else if (message.Command == LoggerMessage.Command)
             {
                 this.HandleLoggerMessage(message);
             }
@@ -320,11 +317,11 @@ namespace SA30.Console.Controls
                     // Clockwise decreases the angle because positive angles turn counter-clockwise
                     // in PositionEncoder. The angle is never wrapped, so it grows without bound in
                     // either direction.
-                    this.degrees -= 15.00f;
+                    this.degrees -= 15.0;
                     this.PositionEncoder();
                     break;
                 case 0xD1: // Counter Clock-Wise
-                    this.degrees += 15.00f;
+                    this.degrees += 15.0;
                     this.PositionEncoder();
                     break;
                 case 0xD2:
@@ -404,17 +401,17 @@ namespace SA30.Console.Controls
             // The comparison below tests radians against 180, so for most angles only the else
             // branch is taken. Both branches scale by 44, which puts the 8-pixel dot's centre
             // 22 pixels from the centre of the 60-pixel knob.
-            double radians = (Math.PI * this.degrees) / 180.00f;
+            double radians = (Math.PI * this.degrees) / 180.0;
             double sin = Math.Sin(radians);
             double cos = Math.Cos(radians);
 
-            if (radians > 180.00f)
+            if (radians > 180.0)
             {
-                this.encoder.Margin = new System.Windows.Thickness(-44.0f * sin, 44.0f * (cos), 0.0f, 0.0f);
+                this.encoder.Margin = new System.Windows.Thickness(-44.0 * sin, 44.0 * cos, 0.0, 0.0);
             }
             else
             {
-                this.encoder.Margin = new System.Windows.Thickness(0.0f, 0.0f, 44.0f * cos, -44.0f * (sin));
+                this.encoder.Margin = new System.Windows.Thickness(0.0, 0.0, 44.0 * cos, -44.0 * sin);
             }
         }
 

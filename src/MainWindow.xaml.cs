@@ -110,11 +110,11 @@ namespace SA30.Console
             string [] commandLineParams = Environment.GetCommandLineArgs ();
 
             // Matches "/h" exactly and case-sensitively; "/H" or "-h" are ignored.
-            IEnumerable<string> h = from arg in commandLineParams where arg == "/h" select arg;
+            IEnumerable<string> hArguments = from arg in commandLineParams where arg == "/h" select arg;
 
             // Holding left Shift at start-up or passing /h marks the front panel as selected
             // without switching tabs.
-            if (Keyboard.IsKeyDown (Key.LeftShift) || h.Any ())
+            if (Keyboard.IsKeyDown (Key.LeftShift) || hArguments.Any ())
             {
                 frontPanel.IsSelected = true;
             }
